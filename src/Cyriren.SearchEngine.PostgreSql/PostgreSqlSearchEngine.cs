@@ -685,7 +685,7 @@ order by d.""Id""";
         _ => false
     };
 
-    public bool CanCacheOperation(object request) => request is SearchDocumentsRequest r && r.StartIndex >= 0 && r.Count >= 0 && (r.SortTokenName == null || r.SortTokenField is TokenSortField.StringFromValue or TokenSortField.IntegerFromValue or TokenSortField.GuidFromValue)
+    public bool CanCacheOperation(object request) => request is SearchDocumentsRequest r && r.StartIndex >= 0 && r.Count >= 0 && (r.SortTokenName == null || r.SortTokenField is TokenSortField.String or TokenSortField.Number or TokenSortField.Uid)
         || request is TokensByNamesRequest or SearchTokensRequest or CountDocumentsRequest
         || request is LoadDocumentsRequest l && !l.WithTerms && !l.DocumentsIds.Contains(Guid.Empty);
 

@@ -1,4 +1,5 @@
 using Cyriren.SearchEngine.DbProvider;
+using Cyriren.SearchEngine.Queries;
 using System;
 using System.Collections.Generic;
 

@@ -95,7 +95,7 @@ namespace Cyriren.SearchEngine.PostgreSql
                 Name = query.TokenName,
                 ValueId = SearchEngine.IsValueId(query.TokenId) ? query.TokenId : null,
                 TokenId = SearchEngine.IsValueId(query.TokenId) ? null : ((int)query.TokenId),
-                Predicate1 = (invert ? FilterPredicate.HasNotToken : FilterPredicate.HasToken).ToString(),
+                Predicate1 = (invert ? FilterPredicate.Nht : FilterPredicate.Ht).ToString(),
             });
         }
 
@@ -105,7 +105,7 @@ namespace Cyriren.SearchEngine.PostgreSql
             {
                 GroupNo = groupNo,
                 Name = query.TokenName,
-                Predicate1 = (invert ? FilterPredicate.HasNotTokens : FilterPredicate.HasTokens).ToString(),
+                Predicate1 = (invert ? FilterPredicate.Nhts : FilterPredicate.Hts).ToString(),
             });
         }
 
@@ -115,7 +115,7 @@ namespace Cyriren.SearchEngine.PostgreSql
             {
                 GroupNo = groupNo,
                 Name = query.TokenName,
-                Predicate1 = (invert ? FilterPredicate.IsNotNull : FilterPredicate.IsNull).ToString(),
+                Predicate1 = (invert ? FilterPredicate.Nnul : FilterPredicate.Null).ToString(),
             });
         }
 
@@ -127,7 +127,7 @@ namespace Cyriren.SearchEngine.PostgreSql
                 Name = query.TokenName,
                 Text = query.Pattern?.Trim()?.Replace("  ", " ")?.Replace("  ", " "),
                 String = DocumentNumberSearch.QueryLexeme(query.Pattern),
-                Predicate1 = (invert ? FilterPredicate.NotContainsText : FilterPredicate.ContainsText).ToString(),
+                Predicate1 = (invert ? FilterPredicate.NCnt : FilterPredicate.Cnts).ToString(),
             });
         }
 
@@ -138,7 +138,7 @@ namespace Cyriren.SearchEngine.PostgreSql
                 GroupNo = groupNo,
                 Name = query.TokenName,
                 DateTime1 = query.Value,
-                Predicate1 = (invert ? FilterPredicate.NotEqualTo : FilterPredicate.EqualTo).ToString(),
+                Predicate1 = (invert ? FilterPredicate.Neq : FilterPredicate.Eq).ToString(),
             });
         }
 
@@ -149,7 +149,7 @@ namespace Cyriren.SearchEngine.PostgreSql
                 GroupNo = groupNo,
                 Name = query.TokenName,
                 Money1 = query.Value,
-                Predicate1 = (invert ? FilterPredicate.NotEqualTo : FilterPredicate.EqualTo).ToString()
+                Predicate1 = (invert ? FilterPredicate.Neq : FilterPredicate.Eq).ToString()
             });
         }
 
@@ -160,7 +160,7 @@ namespace Cyriren.SearchEngine.PostgreSql
                 GroupNo = groupNo,
                 Name = query.TokenName,
                 Guid = query.Value,
-                Predicate1 = (invert ? FilterPredicate.NotEqualTo : FilterPredicate.EqualTo).ToString()
+                Predicate1 = (invert ? FilterPredicate.Neq : FilterPredicate.Eq).ToString()
             });
         }
 
@@ -171,7 +171,7 @@ namespace Cyriren.SearchEngine.PostgreSql
                 GroupNo = groupNo,
                 Name = query.TokenName,
                 Integer1 = query.Value,
-                Predicate1 = (invert ? FilterPredicate.NotEqualTo : FilterPredicate.EqualTo).ToString()
+                Predicate1 = (invert ? FilterPredicate.Neq : FilterPredicate.Eq).ToString()
             });
         }
 
@@ -182,19 +182,19 @@ namespace Cyriren.SearchEngine.PostgreSql
                 GroupNo = groupNo,
                 Name = query.TokenName,
                 String = query.Value,
-                Predicate1 = (invert ? FilterPredicate.NotEqualTo : FilterPredicate.EqualTo).ToString()
+                Predicate1 = (invert ? FilterPredicate.Neq : FilterPredicate.Eq).ToString()
             });
         }
 
         private static string LeftPredicate(RangeLimitsInclusion limits, bool invert)
         {
-            bool inclusive = limits is RangeLimitsInclusion.ClosedClosed or RangeLimitsInclusion.ClosedOpen;
+            bool inclusive = limits is RangeLimitsInclusion.Both or RangeLimitsInclusion.From;
             return invert ? (inclusive ? "ngte" : "ngt") : (inclusive ? "gte" : "gt");
         }
 
         private static string RightPredicate(RangeLimitsInclusion limits)
         {
-            return limits is RangeLimitsInclusion.ClosedClosed or RangeLimitsInclusion.OpenClosed ? "lte" : "lt";
+            return limits is RangeLimitsInclusion.Both or RangeLimitsInclusion.To ? "lte" : "lt";
         }
 
         private void AddQuery(DateTimeRangeQuery q, int groupNo, bool invert, List<ConditionRecord> result)

@@ -77,6 +77,18 @@ internal static class DocumentNumberSearch
         return result?.ToArray() ?? [];
     }
 
+    /// <summary>
+    /// The number-search lexeme of a contains-text pattern that is one document-number-like word, else null.
+    /// </summary>
+    internal static string? QueryLexeme(string? pattern)
+    {
+        var value = pattern?.Trim();
+        if (string.IsNullOrEmpty(value) || value.Length > MaxPartLength)
+            return null;
+        var lexeme = Prefix + new string(value.Select(Normalize).ToArray());
+        return Extract(value).Contains(lexeme) ? lexeme : null;
+    }
+
     private static void Split(HashSet<string> result, ReadOnlySpan<char> value, char separator, ref long budget)
     {
         var partStart = 0;

@@ -213,13 +213,13 @@ internal static class PatchHelper
 
 		var value = term.Value.ToLower();
 
-		if(term.SplitRule == TermSplitRule.Never)
+		if(term.SplitRule == TermSplitRule.KeepAsIs)
 		{
 			terms.Add(value);
 			return;
 		}
 
-		if(term.SplitRule == TermSplitRule.WhiteSpaces)
+		if(term.SplitRule == TermSplitRule.SpaceSplit)
 		{
 			terms.UnionWith(value.Split(Separators.Spaces, StringSplitOptions.RemoveEmptyEntries));
 			return;

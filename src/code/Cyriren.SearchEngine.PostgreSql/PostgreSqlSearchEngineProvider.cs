@@ -1,12 +1,5 @@
 using Cyriren.SearchEngine.Api;
-using Cyriren.SearchEngine.Api.DatabaseProvider;
-using Cyriren.SearchEngine.Api.Extensions;
 using Cyriren.SearchEngine.DbProvider;
-using Cyriren.SearchEngine.DbProvider.Batch;
-using Cyriren.SearchEngine.DbProvider.Extensions;
-using Cyriren.SearchEngine.DbProvider.Internal;
-using Cyriren.SearchEngine.PostgreSql.Extensions;
-using Cyriren.SearchEngine.PostgreSql.Utils;
 using System;
 using System.Collections.Concurrent;
 using System.Data.Common;
