@@ -34,4 +34,12 @@ internal static class Db
         {
             IndexName = index, QueryExpression = query, Holders = holders ?? [], Count = 100
         })).Documents.Select(d => d.Id).ToArray();
+
+    public static async Task<object?> Sql(string sql)
+    {
+        await using var connection = new Npgsql.NpgsqlConnection(ConnectionString);
+        await connection.OpenAsync();
+        await using var command = new Npgsql.NpgsqlCommand(sql, connection);
+        return await command.ExecuteScalarAsync();
+    }
 }

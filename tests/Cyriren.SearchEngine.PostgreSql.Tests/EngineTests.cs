@@ -1,0 +1,231 @@
+using Cyriren.SearchEngine.PostgreSql;
+using Npgsql;
+
+namespace Cyriren.SearchEngine.Tests;
+
+/// <summary>
+/// The engine's jobs against PostgreSQL, through the public API.
+/// </summary>
+public class EngineTests
+{
+    private static readonly Guid Alice = Guid.NewGuid();
+    private static readonly Guid Bob = Guid.NewGuid();
+
+    private readonly ISearchEngine _engine = Db.Engine(o => o.DisableDocumentsQueue());
+    private readonly string _index = Db.NewIndex();
+
+    private static Token Text(string name, string text) => new() { TokenName = name, TextValue = text };
+
+    private async Task<DocumentInfo> Load(Guid id, Guid[]? holders = null, params string[] tokens) =>
+        (await _engine.LoadDocuments(new LoadDocumentsRequest
+        {
+            IndexName = _index, DocumentsIds = [id], Holders = holders ?? [], TokensToReturn = tokens, WithTerms = true
+        })).Documents.SingleOrDefault();
+
+    private static string Describe(DocumentInfo document) => string.Join("; ", document.Tokens.Select(t =>
+        $"{t.TokenName}#{t.ValueId}:{t.StringValue}|{t.NumberValue}|{t.DecimalValue}|{t.DateTimeValue:O}|{t.GuidValue}|{t.TextValue}|{string.Join(",", t.Terms ?? [])}"));
+
+    [Fact]
+    public async Task PutsImmediatelyEveryValueKindAndLoadsIt()
+    {
+        var id = Guid.NewGuid();
+        var guid = Guid.NewGuid();
+        await _engine.Put(_index, new Document
+        {
+            Id = id,
+            Tokens =
+            [
+                Db.Str("title", "War and Peace"), Db.Num("pages", 1225),
+                new Token { TokenName = "Price", DecimalValue = 12.345m },
+                new Token { TokenName = "published", DateTimeValue = new DateTime(1869, 1, 1, 10, 30, 0) },
+                new Token { TokenName = "author", GuidValue = guid },
+                Text("body", "Well, Prince, so Genoa and Lucca"),
+                new Token { TokenName = "tags", Terms = [new Term { Value = "classic novel" }, new Term { Value = "Tolstoy-Leo", SplitRule = TermSplitRule.KeepAsIs }] }
+            ]
+        });
+
+        var document = await Load(id, null, "title", "pages", "price", "published", "author", "body", "tags");
+        Assert.Equal(
+            $"author#0:||||{guid}||; body#0:|||||Well, Prince, so Genoa and Lucca|; pages#0:|1225|||||; price#0:||12.35||||; " +
+            "published#0:|||1869-01-01T10:30:00.0000000|||; tags#0:||||||classic,novel,tolstoy-leo; title#0:War and Peace||||||war and peace",
+            Describe(document));
+        Assert.Null((await _engine.LoadDocuments(new LoadDocumentsRequest { IndexName = _index, DocumentsIds = [id], TokensToReturn = ["tags"] }))
+            .Documents[0].Tokens[0].Terms);
+    }
+
+    [Fact]
+    public async Task RePutPatchesIncrementallyAndLeavesWhatAReplaceLeaves()
+    {
+        var replacing = Db.Engine(o => o.DisableDocumentsQueue().DisableDocumentPatching());
+        var id = Guid.NewGuid();
+        Document Version(int n) => new()
+        {
+            Id = id,
+            Holders = n == 1 ? [] : [Alice, Bob],
+            Tokens = n == 1
+                ? [Db.Str("state", "draft"), Db.Num("rev", 1), new Token { TokenName = "secret", StringValue = "x", Holders = [Alice] }]
+                : [Db.Str("state", "final"), new Token { TokenName = "secret", StringValue = "x", Holders = [Bob] }, Db.Num("size", 7, 5)]
+        };
+        var loads = new List<string>();
+        foreach (var engine in new[] { _engine, replacing })
+        {
+            await engine.Put(_index, Version(1));
+            await engine.Put(_index, Version(2));
+            foreach (var holder in new[] { Alice, Bob })
+                loads.Add(Describe(await Load(id, [holder], "state", "rev", "secret", "size")));
+            Assert.Null(await Load(id, [], "state"));
+            await engine.Put(_index, Version(1));
+            loads.Add(Describe(await Load(id, [], "state", "rev", "secret", "size")));
+        }
+        Assert.Equal(loads.Take(3), loads.Skip(3));
+        Assert.Equal("secret#0:x||||||x; size#5:|7|||||; state#0:final||||||final", loads[1]);
+        Assert.Equal("rev#0:|1|||||; state#0:draft||||||draft", loads[2]);
+    }
+
+    [Fact]
+    public async Task StaleIncrementPatchIsReplaced()
+    {
+        var id = Guid.NewGuid();
+        await _engine.Put(_index, Db.Doc(id, Db.Str("state", "one")));
+        await Db.Engine(o => o.DisableDocumentsQueue()).Put(_index, Db.Doc(id, Db.Str("state", "two"), Db.Num("rev", 2)));
+        await _engine.Put(_index, Db.Doc(id, Db.Str("state", "three")));
+        Assert.Equal("state#0:three||||||three", Describe(await Load(id, null, "state", "rev")));
+    }
+
+    [Fact]
+    public async Task PatchesHoldersAndTokens()
+    {
+        var id = Guid.NewGuid();
+        await _engine.Put(_index, new Document { Id = id, Holders = [Alice], Tokens = [Db.Str("state", "draft"), Db.Num("rev", 1, 1)] });
+        Task Patch(DocumentPatch patch) => _engine.PatchDocuments(new PatchDocumentsRequest { IndexName = _index, DocumentsPatches = [patch] });
+
+        await Patch(new DocumentPatch { Id = id, AddedHolders = [Bob], RemovedHolders = [Alice], Tokens = [new TokenPatch { Name = "Rev", ValueId = 1, Number = 2 }] });
+        Assert.Null(await Load(id, [Alice], "state"));
+        Assert.Equal("rev#1:|2|||||; state#0:draft||||||draft", Describe(await Load(id, [Bob], "state", "rev")));
+
+        await Patch(new DocumentPatch { Id = id, Holders = [], Tokens = [new TokenPatch { Name = "note", String = "hi", Holders = [Bob] }] });
+        Assert.Equal("rev#1:|2|||||", Describe(await Load(id, [Alice], "note", "rev")));
+        Assert.Equal("note#0:hi||||||hi; rev#1:|2|||||", Describe(await Load(id, [Bob], "note", "rev")));
+    }
+
+    [Fact]
+    public async Task DeletesOneAndManyDocuments()
+    {
+        Guid[] ids = [Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid()];
+        await _engine.Put(_index, ids.Select(id => Db.Doc(id, Db.Str("kind", "x"))).ToArray());
+        await _engine.DeleteDocument(new DeleteDocumentRequest { IndexName = _index, DocumentId = ids[0], Immediately = true });
+        Assert.Equal([ids[2], ids[1]], await _engine.Find(_index, "*"));
+        await _engine.DeleteDocuments(new DeleteDocumentsRequest { IndexName = _index, DocumentIds = [ids[1], ids[2]], Immediately = true });
+        Assert.Empty(await _engine.Find(_index, "*"));
+    }
+
+    [Fact]
+    public async Task RePutSendsOnlyTheDifference()
+    {
+        var id = Guid.NewGuid();
+        foreach (var (engine, ghostStays) in new[] { (_engine, true), (Db.Engine(o => o.DisableDocumentsQueue().DisableDocumentPatching()), false) })
+        {
+            await engine.Put(_index, Db.Doc(id, Db.Str("state", "draft")));
+            await Db.Sql($"""
+                with d as (select "Id", "IndexId" from search_engine."Documents" where "Uid" = '{id}'),
+                td as (insert into search_engine."TokenDefinitions"("IndexId", "Name") select "IndexId", 'ghost' from d
+                    on conflict ("IndexId", "Name") do update set "Name" = 'ghost' returning "Id"),
+                t as (insert into search_engine."Tokens"("TokenDefinitionId", "ValueId") select "Id", 0 from td returning "Id")
+                insert into search_engine."DocumentTokens"("DocumentId", "TokenId") select d."Id", t."Id" from d, t
+                """);
+            await engine.Put(_index, Db.Doc(id, Db.Str("state", "final")));
+            Assert.Equal(ghostStays, (await _engine.Find(_index, "ghost?")).Length == 1);
+        }
+    }
+
+    private static readonly Guid G1 = Guid.Parse("10000000-0000-0000-0000-000000000000");
+    private static readonly Guid G2 = Guid.Parse("f0000000-0000-0000-0000-000000000000");
+
+    // Put in this order: the default order is newest first (d3, d2, d1).
+    private async Task<Guid[]> PutLibrary()
+    {
+        Guid[] d = [Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid()];
+        await _engine.Put(_index,
+            Db.Doc(d[0], Db.Str("title", "beta"), Db.Num("n", 10, 10_000_000_000), new Token { TokenName = "price", DecimalValue = 1.5m },
+                new Token { TokenName = "day", DateTimeValue = new DateTime(2024, 1, 1) }, new Token { TokenName = "g", GuidValue = G2 },
+                Text("body", "Красные яблоки и груши"), new Token { TokenName = "tag", Terms = [new Term { Value = "Fruit market" }] }),
+            new Document { Id = d[1], Holders = [Alice], Tokens = [Db.Str("title", "Alpha"), Db.Num("n", 20), new Token { TokenName = "price", DecimalValue = 2.5m },
+                new Token { TokenName = "day", DateTimeValue = new DateTime(2024, 2, 1) }, new Token { TokenName = "g", GuidValue = G1 }] },
+            Db.Doc(d[2], Db.Str("title", "Gamma"), Db.Num("n", 30), new Token { TokenName = "secret", StringValue = "s", Holders = [Bob] }));
+        return d;
+    }
+
+    [Fact]
+    public async Task SearchesEveryQueryKindWithHolders()
+    {
+        var d = await PutLibrary();
+        var tokenId = (await Load(d[0], null, "title")).Tokens[0].Id;
+        var cases = new (string Query, Guid[] Holders, Guid[] Expected)[]
+        {
+            ("*", [], [d[2], d[0]]),
+            ("*", [Alice], [d[2], d[1], d[0]]),
+            ("title?", [Alice], [d[2], d[1], d[0]]),
+            ("secret?", [], []),
+            ("secret?", [Bob], [d[2]]),
+            ("secret=null", [Bob], [d[0]]),
+            ("!secret=null", [Bob], [d[2]]),
+            ("n#10000000000", [], [d[0]]),
+            ($"title#{tokenId}", [], [d[0]]),
+            ("!n#10000000000", [], [d[2]]),
+            ("body~\"яблоко\"", [], [d[0]]),
+            ("tag~\"mark\"", [], [d[0]]),
+            ("!tag~\"fruit\"", [], [d[2]]),
+            ("title=\"Alpha\"", [Alice], [d[1]]),
+            ("title=\"alpha\"", [Alice], []),
+            ("!title=\"Alpha\"", [Alice], [d[2], d[0]]),
+            ("n=20", [Alice], [d[1]]),
+            ("price=2.50", [Alice], [d[1]]),
+            ("day=2024-01-01T00:00:00", [], [d[0]]),
+            ($"g={G1}", [Alice], [d[1]]),
+            ("n=[10..20]", [Alice], [d[1], d[0]]),
+            ("n=(10..30)", [Alice], [d[1]]),
+            ("n=(10..30]", [Alice], [d[2], d[1]]),
+            ("n=[10..30)", [Alice], [d[1], d[0]]),
+            ("!n=[10..20]", [Alice], [d[2]]),
+            ("price=(1.5..2.5]", [Alice], [d[1]]),
+            ("day=[2024-01-01..2024-02-01)", [Alice], [d[0]]),
+            ("n=10 | n=30", [], [d[2], d[0]]),
+            ("(n=10 | n=30) & title=\"Gamma\"", [], [d[2]]),
+            ("!(n=10 | title?)", [], []),
+            ("!*", [], []),
+        };
+        foreach (var (query, holders, expected) in cases)
+        {
+            var found = await _engine.Find(_index, query, holders);
+            Assert.True(expected.SequenceEqual(found), query);
+        }
+        Assert.Equal(2, (await _engine.CountDocuments(new CountDocumentsRequest { IndexName = _index, Holders = [Alice], QueryExpression = "n=[10..20]" })).DocumentsCount);
+    }
+
+    [Fact]
+    public async Task SortsPagesAndReturnsTokens()
+    {
+        var d = await PutLibrary();
+        async Task<Guid[]> Sorted(string name, TokenSortField field, SortDirection direction, int start = 0, int count = 10) =>
+            (await _engine.SearchDocuments(new SearchDocumentsRequest
+            {
+                IndexName = _index, Holders = [Alice], SortTokenName = name, SortTokenField = field, SortTokenDirection = direction,
+                StartIndex = start, Count = count
+            })).Documents.Select(x => x.Id).ToArray();
+        Assert.Equal([d[1], d[0], d[2]], await Sorted("title", TokenSortField.Keyword, SortDirection.Ascending));
+        Assert.Equal([d[1], d[2], d[0]], await Sorted("title", TokenSortField.String, SortDirection.Ascending));
+        Assert.Equal([d[0], d[2], d[1]], await Sorted("title", TokenSortField.String, SortDirection.Descending));
+        Assert.Equal([d[2], d[1], d[0]], await Sorted("n", TokenSortField.Number, SortDirection.Descending));
+        Assert.Equal([d[0], d[1], d[2]], await Sorted("price", TokenSortField.Decimal, SortDirection.Ascending));
+        Assert.Equal([d[1], d[0], d[2]], await Sorted("day", TokenSortField.DateTime, SortDirection.Descending));
+        Assert.Equal([d[1], d[0], d[2]], await Sorted("g", TokenSortField.Uid, SortDirection.Ascending));
+        Assert.Equal([d[0]], await Sorted("n", TokenSortField.Number, SortDirection.Descending, 2, 5));
+
+        var found = await _engine.SearchDocuments(new SearchDocumentsRequest
+        {
+            IndexName = _index, Holders = [Bob], QueryExpression = "n=[20..30]", TokensToReturn = ["Title", "secret"], Count = 10
+        });
+        var token = found.Documents.Single().Tokens;
+        Assert.Equal(["secret:s", "title:Gamma"], token.Select(t => $"{t.TokenName}:{t.StringValue}"));
+    }
+}
