@@ -52,11 +52,12 @@ public abstract class SearchEngineProvider
     protected ISearchEngine BuildEngine() => _factory();
 
     /// <summary>
-    /// Creates the engine callers use.
+    /// Creates the engine callers use: the provider's engine, wrapped in the query cache when queries are cached.
     /// </summary>
     public ISearchEngine CreateEngine()
     {
-        return BuildEngine();
+        var engine = BuildEngine();
+        return _options.CachedQueries.Count == 0 ? engine : new QueryCacheSearchEngine(engine, _options);
     }
 }
 

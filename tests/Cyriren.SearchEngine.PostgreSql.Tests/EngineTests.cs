@@ -228,4 +228,111 @@ public class EngineTests
         var token = found.Documents.Single().Tokens;
         Assert.Equal(["secret:s", "title:Gamma"], token.Select(t => $"{t.TokenName}:{t.StringValue}"));
     }
+
+    [Fact]
+    public async Task RankedSearchMatchesEveryGroup()
+    {
+        var d = await PutLibrary();
+        RankedQueryExpressionGroup Group(params string[] queries) =>
+            new() { RankedQueryExpressions = queries.Select(q => new RankedQueryExpression { QueryExpression = q }).ToArray() };
+        var found = await _engine.RankedSearchDocuments(new RankedSearchDocumentsRequest
+        {
+            IndexName = _index, Holders = [Alice], Count = 10, SortTokenName = "n", SortTokenField = TokenSortField.Number,
+            RankedQueryExpressionGroups = [Group("n=10", "n=20", "n=30"), Group("title=\"Alpha\"", "title=\"beta\"")]
+        });
+        Assert.Equal([d[1], d[0]], found.Documents.Select(x => x.Id).Reverse());
+    }
+
+    [Fact]
+    public async Task ListsTokensByNames()
+    {
+        var d = await PutLibrary();
+        await _engine.Put(_index, Db.Doc(Guid.NewGuid(), Db.Str("title", "beta"), Db.Num("n", 5)));
+        var tokens = (await _engine.TokensByNames(new TokensByNamesRequest
+        {
+            IndexName = _index, Holders = [Alice], DocumentsFilter = "!n=30",
+            TokensRequests =
+            [
+                new TokensRequest { TokenName = "Title", SortField = TokenSortField.Keyword, SortDirection = SortDirection.Descending, Count = 2 },
+                new TokensRequest { TokenName = "n", SortField = TokenSortField.Number, Count = 2 }
+            ]
+        })).Tokens;
+        Assert.Equal(["n:5:1", "n:10:1", "title:beta:2", "title:Alpha:1"],
+            tokens.Select(t => $"{t.TokenName}:{t.StringValue ?? t.NumberValue.ToString()}:{t.Statistics}"));
+    }
+
+    [Fact]
+    public async Task SearchesTokensByPattern()
+    {
+        await _engine.Put(_index,
+            Db.Doc(Guid.NewGuid(), new Token { TokenName = "city", StringValue = "Saint Petersburg", Terms = [new Term { Value = "Saint Petersburg" }] }, Db.Str("street", "Petrovka")),
+            Db.Doc(Guid.NewGuid(), new Token { TokenName = "city", StringValue = "Petrozavodsk", Terms = [new Term { Value = "Petrozavodsk Karelia" }] }),
+            Db.Doc(Guid.NewGuid(), new Token { TokenName = "city", Holders = [Bob], StringValue = "Petrograd" }));
+        async Task<string[]> Search(string pattern) => (await _engine.SearchTokens(new SearchTokensRequest
+        {
+            IndexName = _index, Pattern = pattern, TokensRequests = [new TokensRequest { TokenName = "city", SortField = TokenSortField.String, Count = 5 }]
+        })).Tokens.Select(t => t.StringValue).ToArray();
+        Assert.Equal(["Petrozavodsk"], await Search("petrozavodsk"));
+        Assert.Equal(["Petrozavodsk", "Saint Petersburg"], await Search("Pet"));
+        Assert.Equal(["Petrozavodsk"], await Search("karelia petro"));
+        Assert.Empty(await Search("karelia moscow"));
+    }
+
+    [Fact]
+    public async Task TellsIndexStateAndDropsIndexes()
+    {
+        await PutLibrary();
+        var state = await _engine.GetIndexState(new GetIndexStateRequest { IndexName = _index, FullState = true });
+        var version = state.Versions.Single();
+        Assert.Equal((1, 3, 0), (version.Version, version.TotalDocuments, version.TasksInProcessingQueue));
+        Assert.Equal("body:1:1 day:2:2 g:2:2 n:3:3 price:2:2 secret:1:1 tag:1:1 title:3:3",
+            string.Join(" ", version.Tokens.Select(t => $"{t.TokenName}:{t.TotalCount}:{t.TotalLinks}")));
+
+        await _engine.DropIndex(new DropIndexRequest { IndexName = _index });
+        Assert.Empty((await _engine.GetIndexState(new GetIndexStateRequest { IndexName = _index })).Versions);
+        var other = Db.NewIndex();
+        await _engine.Put(other, Db.Doc(Guid.NewGuid(), Db.Num("n", 1)));
+        await Db.Provider().DropIndex(new DropIndexRequest { IndexName = other, Timeout = TimeSpan.FromSeconds(30) });
+        Assert.Empty(await _engine.Find(other, "*"));
+    }
+
+    [Fact]
+    public async Task FindsDocumentNumbersAndRebuildsTheirSearch()
+    {
+        var id = Guid.NewGuid();
+        await _engine.Put(_index, Db.Doc(id, Text("body", "Договор АБ–123/45 от 12.05.2024")));
+        foreach (var pattern in new[] { "АБ-123/45", "аб-123" })
+            Assert.Equal([id], await _engine.Find(_index, $"body~\"{pattern}\""));
+
+        await Db.Sql($"""
+            update search_engine."Tokens" t set number_search_version = 0, textvalue_tsvector = to_tsvector('russian', t."TextValue")
+            from search_engine."TokenDefinitions" td, search_engine."Indexes" i
+            where td."Id" = t."TokenDefinitionId" and i."Id" = td."IndexId" and i."Name" = '{_index}'
+            """);
+        Assert.Empty(await _engine.Find(_index, "body~\"АБ-123/45\""));
+        Assert.Equal(1, await ((PostgreSqlSearchEngine)_engine).RebuildNumberSearchAsync(_index));
+        Assert.Equal([id], await _engine.Find(_index, "body~\"АБ-123/45\""));
+    }
+
+    [Fact]
+    public async Task PutsThroughTheQueue()
+    {
+        var engine = Db.Engine();
+        var id = Guid.NewGuid();
+        async Task Settle()
+        {
+            for (var i = 0; i < 100 && (await engine.GetIndexState(new GetIndexStateRequest { IndexName = _index })).Versions[0].TasksInProcessingQueue > 0; i++)
+                await Task.Delay(100);
+        }
+        await engine.PutDocuments(new PutDocumentsRequest { IndexName = _index, Documents = [Db.Doc(id, Db.Str("state", "one"), Db.Num("rev", 1))] });
+        await engine.PutDocuments(new PutDocumentsRequest { IndexName = _index, Documents = [Db.Doc(id, Db.Str("state", "two"))] });
+        await Settle();
+        Assert.Equal("state#0:two||||||two", Describe(await Load(id, null, "state", "rev")));
+
+        await _engine.Put(_index, Db.Doc(id, Db.Str("state", "three")));
+        await engine.PutDocuments(new PutDocumentsRequest { IndexName = _index, Documents = [Db.Doc(id, Db.Str("state", "four"), Db.Num("rev", 4))] });
+        await Settle();
+        Assert.Equal("rev#0:|4|||||; state#0:four||||||four", Describe(await Load(id, null, "state", "rev")));
+        Assert.Equal(0, (await engine.GetIndexState(new GetIndexStateRequest { IndexName = _index })).Versions[0].TasksInProcessingQueue);
+    }
 }

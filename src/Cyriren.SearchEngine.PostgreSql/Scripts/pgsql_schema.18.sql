@@ -235,14 +235,14 @@ end $$;
 create procedure search_engine."PutDocument.CreateMessage"(inout isprocessinginprogress boolean, indexname text, command text,
     documentjson jsonb, previousupdatetime timestamp, inout updatetime timestamp default null) language plpgsql as $$
 declare
+    idx int := search_engine."IndexId"(indexname);
     uid uuid := (documentjson->>'Id')::uuid;
     latest timestamp;
 begin
     perform pg_advisory_xact_lock(hashtext(lower(indexname) || uid::text));
     latest := coalesce(
         (select max(m."UpdateTime") from search_engine."DocumentMessages" m where m."IndexName" = lower(indexname) and m."DocumentUid" = uid),
-        (select d."LastUpdateTime" from search_engine."Documents" d
-         join search_engine."Indexes" i on i."Id" = d."IndexId" where i."Name" = lower(indexname) and d."Uid" = uid));
+        (select d."LastUpdateTime" from search_engine."Documents" d where d."IndexId" = idx and d."Uid" = uid));
     isprocessinginprogress := false;
     if command = 'IncrementPatch' and latest is distinct from previousupdatetime then
         updatetime := null;
@@ -251,7 +251,7 @@ begin
     updatetime := greatest(clock_timestamp()::timestamp, latest + interval '1 microsecond');
     insert into search_engine."DocumentMessages"("IndexName", "DocumentUid", "Command", "DocumentJson", "PreviousUpdateTime", "UpdateTime")
     values (lower(indexname), uid, command, documentjson, previousupdatetime, updatetime);
-    update search_engine."Indexes" set "ScheduledCount" = "ScheduledCount" + 1 where "Id" = search_engine."IndexId"(indexname);
+    update search_engine."Indexes" set "ScheduledCount" = "ScheduledCount" + 1 where "Id" = idx;
     perform pg_notify('put_document', lower(indexname));
 end $$;
 -- END QUERY
