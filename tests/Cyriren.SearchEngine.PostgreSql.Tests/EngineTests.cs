@@ -335,4 +335,17 @@ public class EngineTests
         Assert.Equal("rev#0:|4|||||; state#0:four||||||four", Describe(await Load(id, null, "state", "rev")));
         Assert.Equal(0, (await engine.GetIndexState(new GetIndexStateRequest { IndexName = _index })).Versions[0].TasksInProcessingQueue);
     }
+
+    [Fact]
+    public async Task CreatesTheSchemaOnFirstUseAndDestroysIt()
+    {
+        var provider = Db.Provider(o => o.DisableDocumentsQueue());
+        await provider.DestroyEngine();
+        Assert.Equal(true, await Db.Sql("select to_regnamespace('search_engine') is null"));
+
+        var id = Guid.NewGuid();
+        await provider.CreateEngine().Put(_index, Db.Doc(id, Db.Num("n", 1)));
+        Assert.Equal(18, await Db.Sql("select search_engine.\"GetSchemaVersion\"()"));
+        Assert.Equal([id], await Db.Engine().Find(_index, "n=1"));
+    }
 }

@@ -1045,6 +1045,8 @@ namespace Cyriren.SearchEngine.DbProvider
 
         public virtual async Task<SearchTokensResponse> SearchTokens(SearchTokensRequest request, CancellationToken cancellation)
         {
+            await UpdateSchema(cancellation);
+
             if(request.TokensRequests == null)
             {
                 return new SearchTokensResponse()

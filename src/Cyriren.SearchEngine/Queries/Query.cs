@@ -103,7 +103,7 @@ public abstract class GroupQuery : Query
     public IReadOnlyList<Query> Queries { get; }
 
     protected string Join(string separator) =>
-        string.Join(separator, Queries.Select(q => q is GroupQuery ? $"({q})" : q.ToString()));
+        string.Join(separator, Queries.Select(q => q is GroupQuery && !(this is OrQuery && q is AndQuery) ? $"({q})" : q.ToString()));
 }
 
 /// <summary>Documents that match every query.</summary>
