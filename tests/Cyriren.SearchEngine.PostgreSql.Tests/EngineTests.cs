@@ -240,7 +240,7 @@ public class EngineTests
             IndexName = _index, Holders = [Alice], Count = 10, SortTokenName = "n", SortTokenField = TokenSortField.Number,
             RankedQueryExpressionGroups = [Group("n=10", "n=20", "n=30"), Group("title=\"Alpha\"", "title=\"beta\"")]
         });
-        Assert.Equal([d[1], d[0]], found.Documents.Select(x => x.Id).Reverse());
+        Assert.Equal([d[0], d[1]], found.Documents.Select(x => x.Id));
     }
 
     [Fact]

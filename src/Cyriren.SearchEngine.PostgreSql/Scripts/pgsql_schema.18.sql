@@ -255,15 +255,24 @@ begin
     perform pg_notify('put_document', lower(indexname));
 end $$;
 -- END QUERY
--- Applies the queued commands in order, one transaction each.
+-- Applies the queued commands in order, one transaction each, until the queue has stayed empty for a quarter second
+-- (a message queued while this call ends finds it still in progress, and the caller starts no other).
 create procedure search_engine."PutDocument.ProcessMessages"(processid text) language plpgsql as $$
 declare
     message search_engine."DocumentMessages";
+    idle int := 0;
 begin
     loop
         perform pg_advisory_xact_lock(1346847283);
         select * into message from search_engine."DocumentMessages" order by "Id" limit 1;
-        exit when message is null;
+        if message is null then
+            exit when idle = 5;
+            idle := idle + 1;
+            commit;
+            perform pg_sleep(0.05);
+            continue;
+        end if;
+        idle := 0;
         begin
             perform search_engine."ApplyDocument"(message."IndexName", message."Command", message."DocumentJson",
                 message."PreviousUpdateTime", message."UpdateTime");
