@@ -86,7 +86,7 @@ public class QueryTests
     [InlineData("a? & !b? & c=null & !d=null", "1 Hts  a  | ; 2 Nhts  b  | ; 3 Null  c  | ; 4 Nnul  d  |")]
     [InlineData("a~\"  x  y \" & !b~\"АБ-12/3\"", "1 Cnts  a  x y| ; 2 NCnt  b  АБ-12/3|__docnum__аб-12/3")]
     [InlineData("!a=\"s\" | a=7 | a=1.005 | a=2024-01-01", "1 Neq  a  |s ; 1 Eq  a  | 7 ; 1 Eq  a  | 1.01 ; 1 Eq  a  | 2024-01-01T00:00:00")]
-    [InlineData("a=[1..10) & !b=(1..10] & c=(1.5..2.5)", "1 gte lt a  | 1 10 ; 2 ngt lte b  | 1 10 ; 3 gt lt c  | 1.5 2.5")]
+    [InlineData("a=[1..10) & !b=(1..10] & c=(1.5..2.5) & !d=[1..2]", "1 gte lt a  | 1 10 ; 2 ngt lte b  | 1 10 ; 3 gt lt c  | 1.5 2.5 ; 4 ngte lte d  | 1 2")]
     public void BuildsTheConditionsSentToPostgreSql(string expression, string expected) =>
         Assert.Equal(expected, Conditions(expression));
 
