@@ -146,7 +146,7 @@ declare
     holders uuid[];
     token jsonb;
     tokenid int;
-    holder text;
+    definition int;
 begin
     select d."Id", d."LastUpdateTime" into document, stored from search_engine."Documents" d
     where d."IndexId" = idx and d."Uid" = uid for update;
@@ -192,16 +192,16 @@ begin
         tokenid := search_engine."TokenId"(idx, token);
         if command <> 'Replace' then
             -- Bindings of the token's previous values move to the new values.
+            definition := (select t."TokenDefinitionId" from search_engine."Tokens" t where t."Id" = tokenid);
             insert into search_engine."DocumentTokens"("DocumentId", "TokenId", "HolderId")
             select dt."DocumentId", tokenid, dt."HolderId" from search_engine."DocumentTokens" dt
             join search_engine."Tokens" t on t."Id" = dt."TokenId"
             where dt."DocumentId" = document and t."Id" <> tokenid and t."ValueId" = (token->>'ValueId')::bigint
-              and t."TokenDefinitionId" = (select t2."TokenDefinitionId" from search_engine."Tokens" t2 where t2."Id" = tokenid)
+              and t."TokenDefinitionId" = definition
             on conflict do nothing;
             delete from search_engine."DocumentTokens" dt using search_engine."Tokens" t
             where t."Id" = dt."TokenId" and dt."DocumentId" = document and t."Id" <> tokenid
-              and t."ValueId" = (token->>'ValueId')::bigint
-              and t."TokenDefinitionId" = (select t2."TokenDefinitionId" from search_engine."Tokens" t2 where t2."Id" = tokenid);
+              and t."ValueId" = (token->>'ValueId')::bigint and t."TokenDefinitionId" = definition;
         end if;
         if command = 'IncrementPatch' then
             if jsonb_typeof(token->'AddedHolders') = 'array' then
