@@ -137,7 +137,7 @@ internal sealed class QueryCacheSearchEngine(ISearchEngine engine, ISearchEngine
         private static IComparable? SortKey(DocumentInfo document, string tokenName, TokenSortField field, bool ascending)
         {
             var keys = document.Tokens
-                .Where(t => t.TokenName == tokenName.ToLowerInvariant())
+                .Where(t => t.TokenName == tokenName)
                 .Select(t => field switch
                 {
                     TokenSortField.String => t.StringValue,
@@ -155,7 +155,8 @@ internal sealed class QueryCacheSearchEngine(ISearchEngine engine, ISearchEngine
             if (request.SortTokenName != null)
             {
                 var ascending = request.SortTokenDirection == SortDirection.Ascending;
-                var keyed = documents.Select(d => (Document: d, Key: SortKey(d, request.SortTokenName, request.SortTokenField, ascending)))
+                var sortTokenName = request.SortTokenName.ToLowerInvariant();
+                var keyed = documents.Select(d => (Document: d, Key: SortKey(d, sortTokenName, request.SortTokenField, ascending)))
                     .OrderBy(x => x.Key is null);
                 documents = (ascending ? keyed.ThenBy(x => x.Key, KeyComparer) : keyed.ThenByDescending(x => x.Key, KeyComparer))
                     .Select(x => x.Document);
