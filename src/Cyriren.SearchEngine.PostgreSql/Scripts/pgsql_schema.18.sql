@@ -42,8 +42,9 @@ create table search_engine."Tokens" (
     "GuidValue" uuid,
     "TextValue" text,
     textvalue_tsvector tsvector,
-    number_search_version int not null default 0);
-create index on search_engine."Tokens" ("TokenDefinitionId", "ValueId");
+    number_search_version int not null default 0,
+    "ValuesHash" uuid);
+create index on search_engine."Tokens" ("TokenDefinitionId", "ValueId", "ValuesHash");
 create index on search_engine."Tokens" using gin (textvalue_tsvector);
 
 create table search_engine."Terms" (
@@ -95,15 +96,17 @@ create function search_engine."TokenDefinitionId"(idx int, name text) returns in
     insert into search_engine."TokenDefinitions"("IndexId", "Name") values (idx, lower(name))
     on conflict ("IndexId", "Name") do update set "Name" = excluded."Name" returning "Id" $$;
 -- END QUERY
--- The token of these values (PatchHelper's JSON names), made when missing.
+-- The token of these values (PatchHelper's JSON names), made when missing; found by the hash of its stored values.
 create function search_engine."TokenId"(idx int, token jsonb) returns int language plpgsql as $$
 declare
     definition int := search_engine."TokenDefinitionId"(idx, token->>'Name');
     terms text[] := array(select distinct x collate "C" from search_engine."JsonItems"(token->'Terms') x order by 1);
+    hash uuid := md5(jsonb_build_array(token->>'String', (token->>'Int')::bigint, (token->>'Money')::numeric::money::numeric,
+        (token->>'DateTime')::timestamp, (token->>'Guid')::uuid, token->>'Text', terms)::text)::uuid;
     id int;
 begin
     select t."Id" into id from search_engine."Tokens" t
-    where t."TokenDefinitionId" = definition and t."ValueId" = (token->>'ValueId')::bigint
+    where t."TokenDefinitionId" = definition and t."ValueId" = (token->>'ValueId')::bigint and t."ValuesHash" = hash
       and t."StringValue" is not distinct from token->>'String'
       and t."IntegerValue" is not distinct from (token->>'Int')::bigint
       and t."MoneyValue" is not distinct from (token->>'Money')::numeric::money
@@ -114,11 +117,11 @@ begin
     limit 1;
     if id is null then
         insert into search_engine."Tokens"("TokenDefinitionId", "ValueId", "StringValue", "IntegerValue", "MoneyValue",
-            "DateTimeValue", "GuidValue", "TextValue", textvalue_tsvector, number_search_version)
+            "DateTimeValue", "GuidValue", "TextValue", textvalue_tsvector, number_search_version, "ValuesHash")
         values (definition, (token->>'ValueId')::bigint, token->>'String', (token->>'Int')::bigint,
             (token->>'Money')::numeric::money, (token->>'DateTime')::timestamp, (token->>'Guid')::uuid, token->>'Text',
             case when token->>'Text' is not null then to_tsvector('russian', token->>'Text')
-                || array_to_tsvector(array(select search_engine."JsonItems"(token->'NumberSearchLexemes'))) end, 1)
+                || array_to_tsvector(array(select search_engine."JsonItems"(token->'NumberSearchLexemes'))) end, 1, hash)
         returning "Id" into id;
         insert into search_engine."Terms"("TokenId", "StringValue") select id, unnest(terms);
     end if;
@@ -285,49 +288,59 @@ begin
     end loop;
 end $$;
 -- END QUERY
-create function search_engine."InRange"(value anycompatible, low anycompatible, high anycompatible, predicate1 text, predicate2 text)
-returns boolean language sql immutable as $$
-    select case when lower(predicate1) like '%gte' then value >= low else value > low end
-       and case when lower(predicate2) = 'lte' then value <= high else value < high end $$;
+-- Whether a value lies between the bounds, each included or not.
+create function search_engine."InRange"(value anycompatible, low anycompatible, high anycompatible, lowincluded boolean,
+    highincluded boolean) returns boolean language sql immutable as $$
+    select case when lowincluded then value >= low else value > low end
+       and case when highincluded then value <= high else value < high end $$;
 -- END QUERY
--- Whether a token meets a condition's predicate, negation aside.
-create function search_engine."MatchToken"(t search_engine."Tokens", c search_engine.conditions) returns boolean language sql stable as $$
-    select case
-        when lower(c."Predicate1") in ('ht', 'nht') then coalesce(t."Id" = c."TokenId", false) or coalesce(t."ValueId" = c."ValueId", false)
-        when lower(c."Predicate1") in ('hts', 'nhts', 'null', 'nnul') then true
-        when lower(c."Predicate1") in ('cnts', 'ncnt') then
-            coalesce(t.textvalue_tsvector @@ plainto_tsquery('russian', c."Text"), false)
-            or coalesce(c."String" = any(tsvector_to_array(t.textvalue_tsvector)), false)
-            or (t."TextValue" is null and exists (select 1 from search_engine."Terms" te
-                where te."TokenId" = t."Id" and starts_with(te."StringValue", lower(c."Text"))))
-        when lower(c."Predicate1") in ('eq', 'neq') then
-            coalesce(t."StringValue" = c."String", t."IntegerValue" = c."Integer1", t."MoneyValue" = c."Money1",
-                t."DateTimeValue" = c."DateTime1", t."GuidValue" = c."Guid", false)
-        else coalesce(search_engine."InRange"(t."IntegerValue", c."Integer1", c."Integer2", c."Predicate1", c."Predicate2"),
-            search_engine."InRange"(t."MoneyValue", c."Money1", c."Money2", c."Predicate1", c."Predicate2"),
-            search_engine."InRange"(t."DateTimeValue", c."DateTime1", c."DateTime2", c."Predicate1", c."Predicate2"), false)
-    end $$;
--- END QUERY
--- Whether a document meets a condition: a negated predicate means the document has no such token.
-create function search_engine."Match"(document int, hids int[], c search_engine.conditions) returns boolean language sql stable as $$
-    select case when lower(c."Predicate1") = 'nnul' then found
-                when lower(c."Predicate1") = 'null' or lower(c."Predicate1") like 'n%' then not found
-                else found end
-    from (select exists (select 1 from search_engine."DocumentTokens" dt
-        join search_engine."Tokens" t on t."Id" = dt."TokenId"
-        join search_engine."TokenDefinitions" td on td."Id" = t."TokenDefinitionId"
-        where dt."DocumentId" = document and (dt."HolderId" is null or dt."HolderId" = any(hids))
-          and td."Name" = lower(c."Name") and search_engine."MatchToken"(t, c)) as found) x $$;
--- END QUERY
--- The index's documents the holders see that meet every group of conditions (a group: any of its conditions).
+-- The index's documents the holders see that meet every group of conditions (a group: any of its conditions), found
+-- from the token side: each condition's tokens and their visible bindings; a negated predicate (the document has no
+-- such token) takes the visible documents less those, and Nnul the documents that have the token. A condition's
+-- lower-cased predicate, text query, bounds and token definition are worked out once, not for each token. Planned on
+-- its own and without JIT, whose compiling costs a search more than it saves.
 create function search_engine."MatchDocuments"(indexname text, hids int[], conditions search_engine.conditions[])
-returns setof int language sql stable as $$
-    select d."Id" from search_engine."Documents" d
-    join search_engine."Indexes" i on i."Id" = d."IndexId"
-    where i."Name" = lower(indexname)
-      and exists (select 1 from search_engine."DocumentHolders" dh where dh."DocumentId" = d."Id" and dh."HolderId" = any(hids))
-      and not exists (select 1 from unnest(conditions) g where not exists (
-          select 1 from unnest(conditions) c where c."GroupNo" = g."GroupNo" and search_engine."Match"(d."Id", hids, c))) $$;
+returns setof int language sql stable set jit = off as $$
+    with visible as (
+        select d."Id" as id from search_engine."Documents" d
+        join search_engine."Indexes" i on i."Id" = d."IndexId"
+        where i."Name" = lower(indexname)
+          and exists (select 1 from search_engine."DocumentHolders" dh where dh."DocumentId" = d."Id" and dh."HolderId" = any(hids))),
+    c as (select x.*, row_number() over () as n, lower(x."Predicate1") as p, plainto_tsquery('russian', x."Text") as query,
+              lower(x."Predicate1") like '%gte' as lowincluded, lower(x."Predicate2") = 'lte' as highincluded,
+              (select td."Id" from search_engine."TokenDefinitions" td join search_engine."Indexes" i on i."Id" = td."IndexId"
+               where i."Name" = lower(indexname) and td."Name" = lower(x."Name")) as definition
+          from unnest(conditions) x),
+    tokens as (
+        select c.n, c."GroupNo" as g, c.p, t."Id" as id from c join search_engine."Tokens" t on t."TokenDefinitionId" = c.definition
+        where case
+            when c.p in ('ht', 'nht') then coalesce(t."Id" = c."TokenId", false) or coalesce(t."ValueId" = c."ValueId", false)
+            when c.p in ('hts', 'nhts', 'null', 'nnul') then true
+            when c.p in ('cnts', 'ncnt') then coalesce(t.textvalue_tsvector @@ c.query, false)
+                or coalesce(c."String" = any(tsvector_to_array(t.textvalue_tsvector)), false)
+                or (t."TextValue" is null and exists (select 1 from search_engine."Terms" te
+                    where te."TokenId" = t."Id" and starts_with(te."StringValue", lower(c."Text"))))
+            when c.p in ('eq', 'neq') then
+                coalesce(t."StringValue" = c."String", t."IntegerValue" = c."Integer1", t."MoneyValue" = c."Money1",
+                    t."DateTimeValue" = c."DateTime1", t."GuidValue" = c."Guid", false)
+            else coalesce(search_engine."InRange"(t."IntegerValue", c."Integer1", c."Integer2", c.lowincluded, c.highincluded),
+                search_engine."InRange"(t."MoneyValue", c."Money1", c."Money2", c.lowincluded, c.highincluded),
+                search_engine."InRange"(t."DateTimeValue", c."DateTime1", c."DateTime2", c.lowincluded, c.highincluded), false)
+        end),
+    found as (
+        select tk.n, tk.g, tk.p, dt."DocumentId" as id from tokens tk
+        join search_engine."DocumentTokens" dt on dt."TokenId" = tk.id
+        where dt."HolderId" is null or dt."HolderId" = any(hids)),
+    groups as (
+        select f.g, f.id from found f where f.p not like 'n%' or f.p = 'nnul'
+        union
+        select c."GroupNo", x.id from c, lateral (select v.id from visible v except select f.id from found f where f.n = c.n) x
+        where c.p like 'n%' and c.p <> 'nnul')
+    select v.id from visible v where coalesce(cardinality(conditions), 0) = 0
+    union all
+    select gr.id from groups gr
+    where exists (select 1 from search_engine."DocumentHolders" dh where dh."DocumentId" = gr.id and dh."HolderId" = any(hids))
+    group by gr.id having count(*) = (select count(distinct x."GroupNo") from unnest(conditions) x) $$;
 -- END QUERY
 -- A token's sort key by value type (U, K, S, D, M, I), ordered with collation "C".
 create function search_engine."SortKey"(t search_engine."Tokens", kind text) returns text language sql immutable as $$
