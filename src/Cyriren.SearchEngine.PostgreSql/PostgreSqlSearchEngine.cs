@@ -413,11 +413,14 @@ order by d.""Id""";
         try
         {
             bool retry;
+            var attempts = 0;
             do
             {
+                if (attempts++ > 0)
+                    Thread.Sleep(TimeSpan.FromSeconds(1));
                 retry = Process();
             }
-            while (retry);
+            while (retry && attempts < 5);
         }
         finally
         {

@@ -348,5 +348,42 @@ public class EngineTests
         await provider.CreateEngine().Put(_index, Db.Doc(id, Db.Num("n", 1)));
         Assert.Equal(18, await Db.Sql("select search_engine.\"GetSchemaVersion\"()"));
         Assert.Equal([id], await Db.Engine().Find(_index, "n=1"));
+
+        var upgrading = new UpgradingEngine(new PostgreSqlSearchEngineProviderOptions(Db.ConnectionString).DisableDocumentsQueue());
+        await upgrading.Find(_index, "*");
+        Assert.Equal([19, 20, 21], upgrading.Targets);
+    }
+
+    [Fact]
+    public async Task QueueProcessingWaitsBetweenRetriesWhenTheEngineIsDestroyedUnderIt()
+    {
+        var console = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            await Db.Engine().PutDocuments(new PutDocumentsRequest { IndexName = _index, Documents = [Db.Doc(Guid.NewGuid(), Db.Num("n", 1))] });
+            await Db.Provider().DestroyEngine();
+            await Task.Delay(1500);
+            Assert.InRange(output.ToString().Split("PostgresException (").Length - 1, 0, 2);
+            await _engine.Put(_index, Db.Doc(Guid.NewGuid(), Db.Num("n", 2)));
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+    }
+
+    private sealed class UpgradingEngine(PostgreSqlSearchEngineProviderOptions options) : PostgreSqlSearchEngine(options)
+    {
+        public readonly List<int> Targets = [];
+
+        protected override int CurrentSchemaVersion => 21;
+
+        protected override Task<IReadOnlyList<string>> LoadUpgradeSchemaScripts(int targetVersion, CancellationToken cancellation)
+        {
+            Targets.Add(targetVersion);
+            return Task.FromResult<IReadOnlyList<string>>([]);
+        }
     }
 }

@@ -191,7 +191,7 @@ namespace Cyriren.SearchEngine.DbProvider
                         while(oldVersion < CurrentSchemaVersion)
                         {
                             await TryUpdateSchema(oldVersion + 1, connection, cancellation);
-                            oldVersion++;
+                            oldVersion = CurrentSchemaVersion;
                             cancellation.ThrowIfCancellationRequested();
                         }
                         _dbSchemaVersion = await LoadSchemaVersion(connection, cancellation);
@@ -234,7 +234,7 @@ namespace Cyriren.SearchEngine.DbProvider
         protected virtual async Task TryUpdateSchema(int oldVersion, System.Data.Common.DbConnection connection, CancellationToken cancellation)
         {
             var upgradeScripts = (await LoadUpgradeSchemaScripts(oldVersion, cancellation)).ToList();
-            for(int i = oldVersion + 1; i < CurrentSchemaVersion; i++)
+            for(int i = oldVersion + 1; i <= CurrentSchemaVersion; i++)
             {
                 upgradeScripts.AddRange(await LoadUpgradeSchemaScripts(i, cancellation));
             }
