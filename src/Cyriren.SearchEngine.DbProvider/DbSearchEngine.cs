@@ -839,7 +839,7 @@ namespace Cyriren.SearchEngine.DbProvider
                 // Выполняем запрос
                 await command.ExecuteNonQueryAsync(cancellation);
 
-                var updateTime = this.GetDateTimeParamterValue(updateTimeParam);
+                var updateTime = this.GetDateTimeParameterValue(updateTimeParam);
                 if(updateTime == null)
                 {
                     using var retryCommand = connection.CreateCommand();
@@ -864,7 +864,7 @@ namespace Cyriren.SearchEngine.DbProvider
                     }
 
                     await retryCommand.ExecuteNonQueryAsync(cancellation);
-                    updateTime = this.GetDateTimeParamterValue(updateTimeParam);
+                    updateTime = this.GetDateTimeParameterValue(updateTimeParam);
 
                     if(!immediate)
                         OnPutDocumentToQueueCompleted(command: retryCommand);
@@ -1510,7 +1510,7 @@ namespace Cyriren.SearchEngine.DbProvider
             return parameter;
         }
 
-        protected abstract DateTime? GetDateTimeParamterValue(DbParameter parameter);
+        protected abstract DateTime? GetDateTimeParameterValue(DbParameter parameter);
 
         protected virtual DbParameter AddGuidParameter(DbCommand command, string parameterName, Guid? parameterValue)
         {

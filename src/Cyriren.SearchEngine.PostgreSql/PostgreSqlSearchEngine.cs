@@ -118,33 +118,33 @@ order by d.""Id""";
 
     protected override void SetupBoolParameterType(DbParameter parameter, bool? value)
     {
-        var parameter2 = (NpgsqlParameter)parameter;
-        parameter2.NpgsqlDbType = NpgsqlDbType.Boolean;
-        parameter2.Value = value;
+        var npgsqlParameter = (NpgsqlParameter)parameter;
+        npgsqlParameter.NpgsqlDbType = NpgsqlDbType.Boolean;
+        npgsqlParameter.Value = value;
     }
 
     protected override void SetupDateTimeParameterType(DbParameter parameter)
     {
-        var parameter2 = (NpgsqlParameter)parameter;
-        parameter2.NpgsqlDbType = NpgsqlDbType.Timestamp;
+        var npgsqlParameter = (NpgsqlParameter)parameter;
+        npgsqlParameter.NpgsqlDbType = NpgsqlDbType.Timestamp;
     }
 
-    protected override DateTime? GetDateTimeParamterValue(DbParameter parameter)
+    protected override DateTime? GetDateTimeParameterValue(DbParameter parameter)
     {
-        var parameter2 = (NpgsqlParameter)parameter;
-        return parameter2.NpgsqlValue as DateTime?;
+        var npgsqlParameter = (NpgsqlParameter)parameter;
+        return npgsqlParameter.NpgsqlValue as DateTime?;
     }
 
     protected override void SetupGuidParameterType(DbParameter parameter)
     {
-        var parameter2 = (NpgsqlParameter)parameter;
-        parameter2.NpgsqlDbType = NpgsqlDbType.Uuid;
+        var npgsqlParameter = (NpgsqlParameter)parameter;
+        npgsqlParameter.NpgsqlDbType = NpgsqlDbType.Uuid;
     }
 
     protected override void SetupJsonParameterType(DbParameter parameter)
     {
-        var parameter2 = (NpgsqlParameter)parameter;
-        parameter2.NpgsqlDbType = NpgsqlDbType.Jsonb;
+        var npgsqlParameter = (NpgsqlParameter)parameter;
+        npgsqlParameter.NpgsqlDbType = NpgsqlDbType.Jsonb;
     }
 
     protected override DbParameter AddTableParameter(DbCommand command, string parameterName, TableParameterType tableType, DataTable parameterValue)
@@ -159,31 +159,31 @@ order by d.""Id""";
 
     protected override void SetupUIDsParameter(DbParameter parameter, Guid[] guids)
     {
-        var parameter2 = (NpgsqlParameter)parameter;
-        parameter2.NpgsqlDbType = NpgsqlDbType.Uuid | NpgsqlDbType.Array;
-        parameter2.Value = guids;
+        var npgsqlParameter = (NpgsqlParameter)parameter;
+        npgsqlParameter.NpgsqlDbType = NpgsqlDbType.Uuid | NpgsqlDbType.Array;
+        npgsqlParameter.Value = guids;
     }
 
     protected override void SetupConditionsParameter(DbParameter parameter, Query query)
     {
-        var parameter2 = (NpgsqlParameter)parameter;
-        parameter2.DataTypeName = "search_engine.conditions[]";
+        var npgsqlParameter = (NpgsqlParameter)parameter;
+        npgsqlParameter.DataTypeName = "search_engine.conditions[]";
         var conditions = _conditionsBuilder.BuildConditions(query).ToArray();
-        parameter2.Value = conditions;
+        npgsqlParameter.Value = conditions;
     }
 
     protected override void SetupNamesParameter(DbParameter parameter, string[] names)
     {
-        var parameter2 = (NpgsqlParameter)parameter;
-        parameter2.NpgsqlDbType = NpgsqlDbType.Varchar | NpgsqlDbType.Array;
-        parameter2.Size = 128;
-        parameter2.Value = names;
+        var npgsqlParameter = (NpgsqlParameter)parameter;
+        npgsqlParameter.NpgsqlDbType = NpgsqlDbType.Varchar | NpgsqlDbType.Array;
+        npgsqlParameter.Size = 128;
+        npgsqlParameter.Value = names;
     }
 
     protected override void SetupTableParameterType(DbParameter parameter, TableParameterType tableType)
     {
-        var parameter2 = (NpgsqlParameter)parameter;
-        parameter2.NpgsqlDbType = NpgsqlDbType.Jsonb;
+        var npgsqlParameter = (NpgsqlParameter)parameter;
+        npgsqlParameter.NpgsqlDbType = NpgsqlDbType.Jsonb;
     }
 
     protected override void SetupLoadSchemaVersionCommand(DbCommand command)
@@ -194,10 +194,9 @@ order by d.""Id""";
     protected override void SetupDropIndexCommand(DbCommand command)
     {
         command.CommandText = "search_engine.\"RemoveIndex\"";
-        foreach (var p in command.Parameters)
+        foreach (DbParameter parameter in command.Parameters)
         {
-            var p2 = (DbParameter)((NpgsqlParameter)p);
-            p2.ParameterName = p2.ParameterName.ToLower();
+            parameter.ParameterName = parameter.ParameterName.ToLower();
         }
     }
 
@@ -212,20 +211,18 @@ order by d.""Id""";
     protected override void SetupPutDocumentImmediateCommand(DbCommand command)
     {
         command.CommandText = "search_engine.\"PutDocument2\"";
-        foreach (var p in command.Parameters)
+        foreach (DbParameter parameter in command.Parameters)
         {
-            var p2 = (DbParameter)((NpgsqlParameter)p);
-            p2.ParameterName = p2.ParameterName.ToLower();
+            parameter.ParameterName = parameter.ParameterName.ToLower();
         }
     }
 
     protected override void SetupPatchDocumentImmediateCommand(DbCommand command)
     {
         command.CommandText = "search_engine.\"PutDocument2\"";
-        foreach (var p in command.Parameters)
+        foreach (DbParameter parameter in command.Parameters)
         {
-            var p2 = (DbParameter)((NpgsqlParameter)p);
-            p2.ParameterName = p2.ParameterName.ToLower();
+            parameter.ParameterName = parameter.ParameterName.ToLower();
         }
     }
 
@@ -233,10 +230,9 @@ order by d.""Id""";
     {
         AddBoolParameter(command, "IsProcessingInProgress", false).Direction = ParameterDirection.InputOutput;
         command.CommandText = "search_engine.\"PutDocument.CreateMessage\"";
-        foreach (var p in command.Parameters)
+        foreach (DbParameter parameter in command.Parameters)
         {
-            var p2 = (DbParameter)((NpgsqlParameter)p);
-            p2.ParameterName = p2.ParameterName.ToLower();
+            parameter.ParameterName = parameter.ParameterName.ToLower();
         }
     }
 
@@ -245,10 +241,9 @@ order by d.""Id""";
         command.Parameters.Add(new NpgsqlParameter("cursor_documents", NpgsqlDbType.Refcursor) { Direction = ParameterDirection.Output });
         command.Parameters.Add(new NpgsqlParameter("cursor_tokens", NpgsqlDbType.Refcursor) { Direction = ParameterDirection.Output });
         command.CommandText = "search_engine.\"SearchDocuments2\"";
-        foreach (var p in command.Parameters)
+        foreach (DbParameter parameter in command.Parameters)
         {
-            var p2 = (DbParameter)((NpgsqlParameter)p);
-            p2.ParameterName = p2.ParameterName.ToLower();
+            parameter.ParameterName = parameter.ParameterName.ToLower();
         }
     }
 
@@ -258,9 +253,9 @@ order by d.""Id""";
         var dictionary = new Dictionary<Guid, SearchDocumentResult>();
 
         var connection = (NpgsqlConnection)command.Connection;
-        var cParameters = ((NpgsqlCommand)command).Parameters;
-        var documentsCursor = cParameters.First(x => x.ParameterName == "cursor_documents");
-        var tokensCursor = cParameters.First(x => x.ParameterName == "cursor_tokens");
+        var parameters = ((NpgsqlCommand)command).Parameters;
+        var documentsCursor = parameters.First(x => x.ParameterName == "cursor_documents");
+        var tokensCursor = parameters.First(x => x.ParameterName == "cursor_tokens");
         var tx = await connection.BeginTransactionAsync(cancellation);
         try
         {
@@ -289,10 +284,9 @@ order by d.""Id""";
                 {
                     if (reader.IsClosed) break;
                     var docId = reader.GetGuid(0);
-                    var doci1 = dictionary[docId];
-                    doci1.Tokens ??= new List<TokenResult>();
-                    var doci2 = doci1.Tokens;
-                    doci2.Add(new TokenResult
+                    var doc = dictionary[docId];
+                    doc.Tokens ??= new List<TokenResult>();
+                    doc.Tokens.Add(new TokenResult
                     {
                         TokenId = reader.GetInt32(1),
                         ValueId = reader.GetInt64(2),
@@ -396,7 +390,6 @@ order by d.""Id""";
         var isProcessingValue = npgsqlCommand.Parameters["@IsProcessingInProgress"].NpgsqlValue as bool?;
         if (isProcessingValue != null && isProcessingValue == false)
         {
-            var indexName = (string)npgsqlCommand.Parameters["@IndexName"].Value;
             if (_processingState.InProgress)
                 return;
             Task.Factory.StartNew(() =>
