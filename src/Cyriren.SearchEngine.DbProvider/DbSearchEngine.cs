@@ -526,14 +526,14 @@ namespace Cyriren.SearchEngine.DbProvider
                 {
                     while(await reader.ReadAsync(cancellation))
                     {
-                        var rr = new LoadDocumentResult() { DocumentId = reader.GetGuid(0), LastUpdateTime = reader.GetDateTime(1) };
-                        docs.Add(rr);
-                        map[rr.DocumentId] = rr;
+                        var document = new LoadDocumentResult() { DocumentId = reader.GetGuid(0), LastUpdateTime = reader.GetDateTime(1) };
+                        docs.Add(document);
+                        map[document.DocumentId] = document;
 
                         if(reader.FieldCount > 2 && !reader.IsDBNull(2))
                         {
                             var json = reader.GetString(2);
-                            rr.Tokens = JsonSerializer.Deserialize<List<TokenResult>>(json, _jsonSerializerOptions) ?? new List<TokenResult>();
+                            document.Tokens = JsonSerializer.Deserialize<List<TokenResult>>(json, _jsonSerializerOptions) ?? new List<TokenResult>();
                         }
                     }
 
@@ -1002,19 +1002,19 @@ namespace Cyriren.SearchEngine.DbProvider
 
             while(await reader.ReadAsync(cancellation))
             {
-                var rr = new SearchDocumentResult
+                var document = new SearchDocumentResult
                 {
                     DocumentId = reader.GetGuid(0),
                     LastUpdateTime = reader.GetDateTime(1)
                 };
 
-                docs.Add(rr);
-                map[rr.DocumentId] = rr;
+                docs.Add(document);
+                map[document.DocumentId] = document;
 
                 if (reader.FieldCount > 2 && !reader.IsDBNull(2))
                 {
                     var json = reader.GetString(2);
-                    rr.Tokens = JsonSerializer.Deserialize<List<TokenResult>>(json, _jsonSerializerOptions) ?? new List<TokenResult>();
+                    document.Tokens = JsonSerializer.Deserialize<List<TokenResult>>(json, _jsonSerializerOptions) ?? new List<TokenResult>();
                 }
             }
 
@@ -1197,13 +1197,6 @@ namespace Cyriren.SearchEngine.DbProvider
             await UpdateSchema(cancellation);
 
             var indexName = request.IndexName?.ToLower();
-
-            DataTable hol = new DataTable();
-            hol.Columns.Add("UID", typeof(Guid));
-            foreach (var item in request.Holders)
-            {
-                hol.Rows.Add(new object[] { item });
-            }
 
             var tokenNames = new TokenNamesWithSortRule();
             foreach(var item in request.TokensRequests)

@@ -50,7 +50,7 @@ internal static class PatchHelper
 					
 					// In case of invalid token holders → skip token
 					if(tokenHolders == null)
-						return (TokenEntity)null;
+						return null;
 
 					return new TokenEntity
 					{
@@ -60,9 +60,9 @@ internal static class PatchHelper
 						Int         = x.NumberValue,
 						Money       = ScalarStorage.Money(x.DecimalValue),
 						DateTime    = ScalarStorage.Timestamp(x.DateTimeValue),
-						String      = (string)stringValue,
-						Text        = (string)text,
-						Terms       = (string[])terms,
+						String      = stringValue,
+						Text        = text,
+						Terms       = terms,
 						Holders     = tokenHolders
 					};
 				})

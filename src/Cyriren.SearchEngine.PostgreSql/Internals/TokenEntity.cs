@@ -59,7 +59,7 @@ internal class TokenEntity
 	/// </summary>
 	[JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
 	public string[] NumberSearchLexemes
-		=> Text == null ? null : DocumentNumberSearch.Extract(Text, 33554432L);
+		=> Text == null ? null : DocumentNumberSearch.Extract(Text);
 
 	/// <summary>
 	/// Gets or sets the array of searchable terms derived from this token.
