@@ -343,10 +343,9 @@ order by d.""Id""";
         }
         else
         {
-            var scripts = scriptText.Split(new[] { "-- END QUERY" }, StringSplitOptions.RemoveEmptyEntries)
+            return scriptText.Split(new[] { "-- END QUERY" }, StringSplitOptions.RemoveEmptyEntries)
                 .Where(x => !string.IsNullOrWhiteSpace(x))
                 .ToList();
-            return scripts;
         }
     }
 
@@ -358,8 +357,7 @@ order by d.""Id""";
                                               column => column.ColumnName,
                                               column => row.IsNull(column) ? null : row[column]))
                        .ToList();
-        var json = JsonSerializer.Serialize(rows);
-        return json;
+        return JsonSerializer.Serialize(rows);
     }
 
     private NpgsqlDataSource BuildDataSource()
@@ -619,11 +617,11 @@ order by d.""Id""";
                         var text = reader.GetString(1);
                         if (text.Length > 8 * 1024 * 1024) throw new InvalidOperationException("Text exceeds the number-search backfill batch budget.");
                         string[] parts;
-                        try { parts = Internals.DocumentNumberSearch.Extract(text, (long)32 * 1024 * 1024 - bytes - (long)text.Length * 2); }
+                        try { parts = Internals.DocumentNumberSearch.Extract(text, 32L * 1024 * 1024 - bytes - (long)text.Length * 2); }
                         catch (Internals.NumberSearchCapacityException) when (batch.Count > 0) { break; }
                         long itemBytes = 128L + (long)text.Length * 2 + parts.Sum(p => 48L + (long)p.Length * 2);
-                        if (itemBytes > (long)32 * 1024 * 1024) throw new InvalidOperationException("Number lexemes exceed the backfill batch budget.");
-                        if (batch.Count > 0 && bytes + itemBytes > (long)32 * 1024 * 1024) break;
+                        if (itemBytes > 32L * 1024 * 1024) throw new InvalidOperationException("Number lexemes exceed the backfill batch budget.");
+                        if (batch.Count > 0 && bytes + itemBytes > 32L * 1024 * 1024) break;
                         batch.Add((reader.GetInt32(0), text, parts));
                         bytes += itemBytes;
                     }
