@@ -96,12 +96,7 @@ order by d.""Id""";
             NpgsqlConnection connection = null;
             if (dataSource != null)
             {
-                try
-                {
-                    connection = await dataSource.OpenConnectionAsync(cancellation);
-                }
-                catch
-                { }
+                connection = await dataSource.OpenConnectionAsync(cancellation);
             }
             if (connection == null)
             {
@@ -490,10 +485,10 @@ order by d.""Id""";
             if (_started)
                 return;
             await _semaphore.WaitAsync();
-            if (_started)
-                return;
             try
             {
+                if (_started)
+                    return;
                 _cancellation = new();
                 Task.Factory.StartNew(() =>
                 {
@@ -536,7 +531,7 @@ order by d.""Id""";
                         { }
                         break;
                     }
-                    conn.Wait();
+                    conn.Wait(TimeSpan.FromSeconds(1));
                 }
             }
             catch { }

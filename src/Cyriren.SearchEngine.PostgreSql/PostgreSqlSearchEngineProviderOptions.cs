@@ -24,8 +24,7 @@ public sealed class PostgreSqlSearchEngineProviderOptions
         get
         {
             var result = QueryCache;
-            result ??= new QueryCacheOptions();
-            result.IdleTimeout = _queryCacheTimeout;
+            result ??= new QueryCacheOptions { IdleTimeout = _queryCacheTimeout };
             return result;
         }
     }

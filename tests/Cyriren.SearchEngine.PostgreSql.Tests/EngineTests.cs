@@ -51,6 +51,10 @@ public class EngineTests
             Describe(document));
         Assert.Null((await _engine.LoadDocuments(new LoadDocumentsRequest { IndexName = _index, DocumentsIds = [id], TokensToReturn = ["tags"] }))
             .Documents[0].Tokens[0].Terms);
+
+        var shared = Guid.NewGuid();
+        await _engine.Put(_index, new Document { Id = shared, Holders = [Alice, Bob], Tokens = [Db.Str("tag", "x", 1), new Token { TokenName = "tag", StringValue = "x", ValueId = 1, Holders = [Alice] }] });
+        Assert.Equal("tag#1:x||||||x", Describe(await Load(shared, [Bob], "tag")));
     }
 
     [Fact]
@@ -201,6 +205,10 @@ public class EngineTests
             Assert.True(expected.SequenceEqual(found), query);
         }
         Assert.Equal(2, (await _engine.CountDocuments(new CountDocumentsRequest { IndexName = _index, Holders = [Alice], QueryExpression = "n=[10..20]" })).DocumentsCount);
+
+        var holding = new HoldingEngine(new PostgreSqlSearchEngineProviderOptions(Db.ConnectionString + ";Maximum Pool Size=1;Timeout=1").DisableDocumentsQueue());
+        using var held = await holding.Hold();
+        Assert.Contains("pool has been exhausted", (await Assert.ThrowsAsync<NpgsqlException>(() => holding.Find(_index, "n=10"))).Message);
     }
 
     [Fact]
@@ -335,6 +343,13 @@ public class EngineTests
         await Settle();
         Assert.Equal("rev#0:|4|||||; state#0:four||||||four", Describe(await Load(id, null, "state", "rev")));
         Assert.Equal(0, (await engine.GetIndexState(new GetIndexStateRequest { IndexName = _index })).Versions[0].TasksInProcessingQueue);
+
+        static async Task<long> Listeners() => (long)(await Db.Sql("select count(*) from pg_stat_activity where query = 'listen test'"))!;
+        var listeners = await Listeners();
+        ((IDisposable)engine).Dispose();
+        for (var i = 0; i < 30 && await Listeners() == listeners; i++)
+            await Task.Delay(100);
+        Assert.Equal(listeners - 1, await Listeners());
     }
 
     [Fact]
@@ -372,6 +387,11 @@ public class EngineTests
         {
             Console.SetOut(console);
         }
+    }
+
+    private sealed class HoldingEngine(PostgreSqlSearchEngineProviderOptions options) : PostgreSqlSearchEngine(options)
+    {
+        public Task<System.Data.Common.DbConnection> Hold() => OpenConnection(false, default);
     }
 
     private sealed class UpgradingEngine(PostgreSqlSearchEngineProviderOptions options) : PostgreSqlSearchEngine(options)

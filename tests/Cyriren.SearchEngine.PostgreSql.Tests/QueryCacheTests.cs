@@ -77,6 +77,11 @@ public class QueryCacheTests
         Assert.Equal(TimeSpan.FromSeconds(90), options.QueryCacheTimeout);
         Db.Provider(o => options = o.UseQueryCacheTimeout(TimeSpan.FromHours(3)));
         Assert.Equal(TimeSpan.FromHours(2), options.QueryCacheTimeout);
+
+        Db.Provider(o => { o.QueryCache = new QueryCacheOptions { IdleTimeout = TimeSpan.FromMinutes(5) }; options = o; });
+#pragma warning disable CS0618 // Type or member is obsolete
+        Assert.Equal(TimeSpan.FromMinutes(5), options.QueryCache!.IdleTimeout);
+#pragma warning restore CS0618 // Type or member is obsolete
     }
 
     [Fact]

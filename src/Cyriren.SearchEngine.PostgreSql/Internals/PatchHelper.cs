@@ -499,10 +499,10 @@ internal static class PatchHelper
 			return null;
 
 		if(x.Length == 0)
-            return y;
+            return x;
 
         if(y.Length == 0)
-            return x;
+            return y;
 
         // As many constraints needed
         var list = new List<Guid>();
